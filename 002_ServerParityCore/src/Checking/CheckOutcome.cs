@@ -1,3 +1,4 @@
+using ServerParity.Core.History;
 using ServerParity.Core.Models;
 
 namespace ServerParity.Core.Checking;

@@ -173,7 +173,7 @@ public static class FailureClassifier
     /// Splits on CR and LF, drops blank pieces and trims each: "a\r\n  b\n" becomes "a b".
     /// </summary>
     private static string OneLine(string text)
-        => string.Join(" ", text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+        => string.Join(" ", text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).Where(p => p.Length > 0));
 
     /// <summary>
     /// From one minute up, one decimal: 90 s gives "1.5 minutes", 3 min gives "3 minutes", 45 s

@@ -250,9 +250,9 @@ public sealed class SettingsDraft
 	/// </summary>
 	public (ServerCredential? Credential, string? Problem) CredentialFor(ServerEntry server)
 	{
-		// Only remote desktop servers with user and password sign-in need a credential. For the
+		// Only computer servers with user and password sign-in need a credential. For the
 		// rest, (null, null) means nothing is needed and nothing is wrong.
-		if (server.Kind != ServerKind.RemoteDesktop || server.SignIn != SignInMode.UserPassword)
+		if (server.Kind != ServerKind.Computer || server.SignIn != SignInMode.UserPassword)
 			return (null, null);
 		if (string.IsNullOrWhiteSpace(server.UserName))
 			return (null, "No user name is entered for '" + server.Name + "'.");
@@ -317,7 +317,7 @@ public sealed class SettingsDraft
 		// When nothing is pending and every server signs in with a password, the password file is
 		// not opened at all.
 		bool passwordFileUsed = HasPasswordChanges
-			|| Settings.Servers.Any(s => s.Kind != ServerKind.RemoteDesktop
+			|| Settings.Servers.Any(s => s.Kind != ServerKind.Computer
 				|| s.SignIn != SignInMode.UserPassword);
 		if (!passwordFileUsed) return;
 		Dictionary<string, string> stored;
@@ -347,7 +347,7 @@ public sealed class SettingsDraft
 		foreach (string name in _forgetPasswords) changed |= stored.Remove(name);
 		foreach (var (name, password) in _newPasswords) { stored[name] = password; changed = true; }
 		foreach (var server in Settings.Servers.Where(s =>
-			s.Kind != ServerKind.RemoteDesktop || s.SignIn != SignInMode.UserPassword))
+			s.Kind != ServerKind.Computer || s.SignIn != SignInMode.UserPassword))
 			changed |= stored.Remove(server.Name.Trim());   // it no longer signs in with a password
 		// Drops every name that Settings.FindServer does not find. ToList is needed because the
 		// dictionary is changed while the names are walked.
