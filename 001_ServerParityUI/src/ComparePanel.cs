@@ -717,7 +717,7 @@ sealed class ComparePanel : UserControl
         }
 
         // A server with no entry in the row's Cells is coloured as unreadable.
-        CellVisual visual = CellView.VisualOf(_rows[e.RowIndex].Cells.GetValueOrDefault(servers[server], CellState.Unreadable));
+        CellVisual visual = CellView.VisualOf(_rows[e.RowIndex].Cells.GetValueOrDefault(servers[server], CellState.NotRead));
         Color back = DriftColors.BackOf(visual);
         e.CellStyle.BackColor = back;
         e.CellStyle.ForeColor = DriftColors.CellText;

@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using SGU.Tools.WinFormsKit;
+using SOLMEVIO.Tools.WinFormsKit;
 
 namespace ServerParity.UI
 {

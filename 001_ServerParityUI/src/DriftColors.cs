@@ -17,12 +17,12 @@ namespace ServerParity.UI
         /// </summary>
         private static bool Light
         {
-            get { return SGU.Tools.WinFormsKit.ThemeManager.Mode == SGU.Tools.WinFormsKit.ThemeMode.Light; }
+            get { return SOLMEVIO.Tools.WinFormsKit.ThemeManager.Mode == SOLMEVIO.Tools.WinFormsKit.ThemeMode.Light; }
         }
 
-        private static SGU.Tools.WinFormsKit.ThemePalette P
+        private static SOLMEVIO.Tools.WinFormsKit.ThemePalette P
         {
-            get { return SGU.Tools.WinFormsKit.ThemeManager.Palette; }
+            get { return SOLMEVIO.Tools.WinFormsKit.ThemeManager.Palette; }
         }
 
         /// <summary>Present.</summary>
@@ -39,13 +39,13 @@ namespace ServerParity.UI
         {
             // NotRead and NotExpected differ only in the mix weight, 0.6 against 0.3, which keeps
             // the two greys apart in the dark theme.
-            get { return Light ? Color.FromArgb(222, 222, 222) : SGU.Tools.WinFormsKit.ThemePalette.Mix(P.Line, P.Panel, 0.6f); }
+            get { return Light ? Color.FromArgb(222, 222, 222) : SOLMEVIO.Tools.WinFormsKit.ThemePalette.Mix(P.Line, P.Panel, 0.6f); }
         }
 
         /// <summary>Not expected on any server in the set.</summary>
         public static Color NotExpected
         {
-            get { return Light ? Color.FromArgb(240, 240, 240) : SGU.Tools.WinFormsKit.ThemePalette.Mix(P.Line, P.Panel, 0.3f); }
+            get { return Light ? Color.FromArgb(240, 240, 240) : SOLMEVIO.Tools.WinFormsKit.ThemePalette.Mix(P.Line, P.Panel, 0.3f); }
         }
 
         /// <summary>Text that reads as good.</summary>
@@ -89,7 +89,7 @@ namespace ServerParity.UI
             // the state stays visible under the selection.
             return Light
                 ? Color.FromArgb(Math.Max(0, back.R - 28), Math.Max(0, back.G - 28), Math.Max(0, back.B - 28))
-                : SGU.Tools.WinFormsKit.ThemePalette.Mix(back, P.Sel, 0.7f);
+                : SOLMEVIO.Tools.WinFormsKit.ThemePalette.Mix(back, P.Sel, 0.7f);
         }
 
         /// <summary>The ink a selected cell shows: highlight text over its blue, cell ink on tinted cells.</summary>

@@ -56,7 +56,7 @@ internal static class Program
 
         SOLMEVIO.Tools.WinFormsKit.ThemeManager.Initialize(
             SOLMEVIO.Tools.WinFormsKit.UiSettingsStore.PathFor("ServerParity"),
-            SOLMEVIO.Tools.WinFormsKit.ThemeChoice.FollowSystem);
+            SOLMEVIO.Tools.WinFormsKit.ThemeChoice.System);
         SOLMEVIO.Tools.WinFormsKit.ThemeManager.FollowSystem();
 
         var services = new AppServices(

@@ -134,8 +134,8 @@ internal sealed class ServersPanel : UserControl
         // kind.
         _computer.CheckedChanged += (_, _) => { if (_computer.Checked) Edit(e => e.Kind = ServerKind.Computer, refreshList: true); };
         _file.CheckedChanged += (_, _) => { if (_file.Checked) Edit(e => e.Kind = ServerKind.SnapshotFile, refreshList: true); };
-        _windows.CheckedChanged += (_, _) => { if (_windows.Checked) Edit(e => e.SignIn = SignInMode.CurrentAccount); };
-        _userPass.CheckedChanged += (_, _) => { if (_userPass.Checked) Edit(e => e.SignIn = SignInMode.UserAndPassword); };
+        _windows.CheckedChanged += (_, _) => { if (_windows.Checked) Edit(e => e.SignIn = SignInMode.Windows); };
+        _userPass.CheckedChanged += (_, _) => { if (_userPass.Checked) Edit(e => e.SignIn = SignInMode.UserPassword); };
         _user.TextChanged += (_, _) => Edit(e => e.UserName = _user.Text.Trim());
         _password.TextChanged += (_, _) => TypedPassword();
         _forget.LinkClicked += (_, _) => ForgetPassword();
@@ -332,8 +332,8 @@ internal sealed class ServersPanel : UserControl
             _file.Checked = entry.Kind == ServerKind.SnapshotFile;
             _address.Text = entry.Address;
             _path.Text = entry.SnapshotPath ?? string.Empty;
-            _windows.Checked = entry.SignIn == SignInMode.CurrentAccount;
-            _userPass.Checked = entry.SignIn == SignInMode.UserAndPassword;
+            _windows.Checked = entry.SignIn == SignInMode.Windows;
+            _userPass.Checked = entry.SignIn == SignInMode.UserPassword;
             _user.Text = entry.UserName ?? string.Empty;
             // The stored password is never put back in the box. An empty box leaves the stored one
             // alone, because TypedPassword ignores empty text.
@@ -377,7 +377,7 @@ internal sealed class ServersPanel : UserControl
             : "No password is stored yet.";
         // The link is shown only in user-and-password mode; a stored password under the
         // current-account mode stays stored.
-        _forget.Visible = saved && entry.SignIn == SignInMode.UserAndPassword;
+        _forget.Visible = saved && entry.SignIn == SignInMode.UserPassword;
     }
 
     private void Edit(Action<ServerEntry> change, bool refreshList = false)

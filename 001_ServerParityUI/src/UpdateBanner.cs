@@ -46,7 +46,7 @@ internal sealed class UpdateBanner : UserControl, IThemed
     /// Cards are told apart by the notice kind that Row stores in Tag.
     /// </summary>
     internal bool HasRatchetTip =>
-        _rows.Controls.Cast<Control>().Any(c => c.Tag is UpdateNoticeKind kind && kind == UpdateNoticeKind.Reminder);
+        _rows.Controls.Cast<Control>().Any(c => c.Tag is UpdateNoticeKind kind && kind == UpdateNoticeKind.Ratchet);
 
     /// <summary>Rebuilds the banner from the store's current notices (one card each).</summary>
     public void ShowNotices(IReadOnlyList<UpdateNotice> notices)
@@ -118,7 +118,7 @@ internal sealed class UpdateBanner : UserControl, IThemed
             text.Links.Add(start, len, url);
         }
         text.LinkClicked += (_, e) => Open(e.Link?.LinkData as string);
-        if (n.Kind == UpdateNoticeKind.Available)
+        if (n.Kind == UpdateNoticeKind.NewVersion)
         {
             text.Font = new Font(SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont, FontStyle.Bold);
         }
@@ -140,7 +140,7 @@ internal sealed class UpdateBanner : UserControl, IThemed
             WrapContents = true,
             Margin = new Padding(0),
         };
-        if (n.Kind == UpdateNoticeKind.Available)
+        if (n.Kind == UpdateNoticeKind.NewVersion)
         {
             if (n.ReleaseNotesUrl is not null)
             {
@@ -236,7 +236,7 @@ internal sealed class UpdateBanner : UserControl, IThemed
 
     private void TurnOff()
     {
-        _model.SetMessages(updates: false, admin: false);
+        _model.SetMessages(show: false, allSguApplications: false);
         // The cards are cleared and the banner hidden before listeners hear of it.
         ShowNotices(Array.Empty<UpdateNotice>());
         MessagesTurnedOff?.Invoke();

@@ -1,5 +1,5 @@
 using System.Windows.Forms;
-using SGU.Tools.WinFormsKit;
+using SOLMEVIO.Tools.WinFormsKit;
 
 namespace ServerParity.UI
 {

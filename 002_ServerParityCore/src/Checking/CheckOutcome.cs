@@ -15,6 +15,9 @@ public sealed class CheckOutcome
     /// <summary>The comparison; null when it could not be made.</summary>
     public SetResult? Result { get; init; }
 
+    /// <summary>Whether the set was checked: a comparison was made.</summary>
+    public bool Checked => Result is not null;
+
     /// <summary>What was read, with any failures.</summary>
     public IReadOnlyList<ServerReadResult> Reads { get; init; } = [];
 
