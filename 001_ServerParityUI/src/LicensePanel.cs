@@ -62,9 +62,8 @@ internal sealed class LicensePanel : UserControl
         Controls.Add(_status);
         Controls.Add(Heading("License"));
 
-        var progress = new Progress<string>(m => _result.Text = m);
-        _activate.Click += async (_, _) => await RunAsync(() => AppLicense.ActivateAsync(_key.Text.Trim(), _email.Text.Trim(), ((IProgress<string>)progress).Report));
-        _trial.Click += async (_, _) => await RunAsync(() => AppLicense.StartTrialAsync(_email.Text.Trim(), ((IProgress<string>)progress).Report));
+        _activate.Click += async (_, _) => await RunAsync(() => AppLicense.ActivateAsync(_key.Text.Trim(), _email.Text.Trim(), Progress));
+        _trial.Click += async (_, _) => await RunAsync(() => AppLicense.StartTrialAsync(_email.Text.Trim(), Progress));
         _import.Click += async (_, _) =>
         {
             using var dialog = new OpenFileDialog { Title = "Import a license file", Filter = "All files (*.*)|*.*", CheckFileExists = true };
@@ -110,6 +109,13 @@ internal sealed class LicensePanel : UserControl
                 foreach (var b in new[] { _activate, _trial, _import }) b.Enabled = true;
         }
         RefreshState();
+    }
+
+    /// <summary>A step of a licence call, shown at once and in order, from whichever thread reports it.</summary>
+    private void Progress(string step)
+    {
+        if (InvokeRequired) Invoke(new Action(() => _result.Text = step));
+        else _result.Text = step;
     }
 
     private void OnLicenseChanged()

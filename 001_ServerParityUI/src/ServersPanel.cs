@@ -148,6 +148,9 @@ internal sealed class ServersPanel : UserControl
         Controls.Add(listPanel);
 
         svc.SettingsReplaced += Reload;
+        // Laid out once at a working size before Reload can hide the editor: a scrolling panel
+        // first shown at the 150-pixel default size throws under Mono.
+        Size = new Size(900, 600);
         Reload();
     }
 
