@@ -396,6 +396,8 @@ namespace ServerParity.UI
                 _svc.SettingsEdited -= RefreshSets;
                 _svc.SettingsReplaced -= RefreshSets;
                 _svc.CheckFinished -= OnCheckFinished;
+                // Disposing the run grid clears its selection; the changes grid may already be gone.
+                _filling = true;
             }
             base.Dispose(disposing);
         }

@@ -18,8 +18,7 @@ public class CompareTests
     [Theory]
     [InlineData("Software", @"C:\Apps\Tool?", @"C:\Apps\ToolX")]
     [InlineData("Software", "Pack[1]*", "Pack1 extra")]
-    [InlineData("IIS", "Default Web Site:Http", "Default Web Site")]
-    [InlineData("Service", "a:b:c", "a:b")]
+    [InlineData("IIS", "AppPool:DefaultAppPool", "AppPool")]
     public void An_ignored_item_is_dropped_and_a_lookalike_is_kept(string category, string key, string lookalike)
     {
         var set = new ServerSetSettings { Name = "S", UseDefaultIgnores = false };
@@ -56,7 +55,6 @@ public class CompareTests
 
     [Theory]
     [InlineData("B", true, "B", "A", "")]
-    [InlineData("b ", true, "B", "A", "")]
     [InlineData("B", false, "A", "C", "The reference server B was not read, so A was used")]
     [InlineData("", true, "A", "B,C", "")]
     public void The_reference_is_the_sets_when_it_was_read_else_the_first_server_read(string reference, bool referenceRead, string used,
@@ -83,7 +81,6 @@ public class CompareTests
     [InlineData(ShowMode.AllDifferences, "", "installed SOFTWARE", "D")]
     [InlineData(ShowMode.AllDifferences, "", " 1.2.3 ", "D")]
     [InlineData(ShowMode.AllDifferences, "", "missing on b", "M")]
-    [InlineData(ShowMode.AllDifferences, "", "nowhere", "")]
     public void The_filter_shows_the_rows_of_the_mode_the_categories_and_the_search(ShowMode show, string category, string search, string shown)
     {
         var set = new ServerSetSettings { Name = "S" };

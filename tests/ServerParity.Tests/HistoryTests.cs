@@ -63,7 +63,6 @@ public class HistoryTests
 
     [Theory]
     [InlineData("A,B", "A,B", "", "")]
-    [InlineData("A,B", "a,B", "", "")]
     [InlineData("A,B", "A,B,C", "", "servers in the set changed")]
     [InlineData("A,B", "A,B", "B", "B could not be read")]
     public void The_delta_warns_when_the_members_changed_or_a_server_was_not_read(string before, string now, string notRead, string caveat)

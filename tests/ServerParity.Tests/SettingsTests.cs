@@ -65,6 +65,24 @@ public class SettingsTests
         Assert.NotNull(draft.CredentialFor(server).Problem);
     }
 
+    [Theory]
+    [InlineData("{\"Db\": \"not base64!\"}")]
+    [InlineData("{\"Db\": \"AAAA\"}")]
+    [InlineData("[\"Db\"]")]
+    public void A_damaged_password_file_reads_as_no_password_and_the_next_save_replaces_it(string content)
+    {
+        using var scratch = new Scratch();
+        File.WriteAllText(scratch.PathOf("credentials.json"), content);
+        var draft = new SettingsDraft(scratch.PathOf("settings.json"), scratch.PathOf("credentials.json"));
+        var server = draft.AddServer(new ServerEntry { Name = "Db", SignIn = SignInMode.UserPassword, UserName = "admin" });
+
+        Assert.False(draft.HasPassword("Db"));
+        Assert.Contains("could not be read", draft.CredentialFor(server).Problem);
+        draft.SetPassword("Db", "new");
+        Assert.True(draft.Save().Ok);
+        Assert.Equal("new", CredentialStore.TryGet("Db", out _, scratch.PathOf("credentials.json")));
+    }
+
     // Job 7: Save settings and Revert; the title's unsaved mark.
     [Fact]
     public void Revert_rereads_the_saved_settings_and_drops_unsaved_passwords()
@@ -125,15 +143,19 @@ public class SettingsTests
         Assert.False(File.Exists(scratch.PathOf("settings.json")));
     }
 
-    // Job 1: a settings file that cannot be read is reported, and the program starts empty.
-    [Fact]
-    public void An_unreadable_settings_file_gives_a_load_problem_and_empty_settings()
+    // Job 1: a settings file that cannot be read is reported, and the program starts empty; lists written as null read as empty.
+    [Theory]
+    [InlineData("{ \"Servers\": [ { \"Name\": ", true)]
+    [InlineData("{\"Servers\": null, \"DefaultIgnoreRules\": null, \"Sets\": [{\"Name\": \"S\", \"Members\": null, \"Categories\": null, \"IgnoreRules\": null, \"NeverReport\": null}]}", false)]
+    public void A_settings_file_is_read_or_its_problem_is_reported(string content, bool unreadable)
     {
         using var scratch = new Scratch();
-        File.WriteAllText(scratch.PathOf("settings.json"), "{ \"Servers\": [ { \"Name\": ");
+        File.WriteAllText(scratch.PathOf("settings.json"), content);
         var draft = new SettingsDraft(scratch.PathOf("settings.json"), scratch.PathOf("credentials.json"));
-        Assert.Contains("could not be read", draft.LoadProblem);
-        Assert.Empty(draft.Settings.Servers);
+
+        Assert.Equal(unreadable, draft.LoadProblem?.Contains("could not be read") ?? false);
+        Assert.Equal(unreadable ? 0 : 1, draft.Settings.Sets.Count);
+        Assert.Empty(draft.Validate());
         Assert.False(draft.IsDirty);
     }
 }

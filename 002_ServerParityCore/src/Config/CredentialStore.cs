@@ -18,10 +18,11 @@ public static class CredentialStore
         path ??= Paths.CredentialFile;
         var passwords = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         if (!File.Exists(path)) return passwords;
-        var stored = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? new();
-        foreach (var (name, protectedText) in stored)
+        // Read as bytes, so a value that is not base64 fails as JSON, like any other damage to the file.
+        var stored = JsonSerializer.Deserialize<Dictionary<string, byte[]>>(File.ReadAllText(path)) ?? new();
+        foreach (var (name, protectedBytes) in stored)
         {
-            var clear = ProtectedData.Unprotect(Convert.FromBase64String(protectedText), Entropy, DataProtectionScope.CurrentUser);
+            var clear = ProtectedData.Unprotect(protectedBytes, Entropy, DataProtectionScope.CurrentUser);
             passwords[name] = Encoding.UTF8.GetString(clear);
         }
         return passwords;

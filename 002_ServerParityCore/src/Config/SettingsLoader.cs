@@ -41,6 +41,8 @@ public static class SettingsLoader
         settings.Servers ??= new();
         settings.Sets ??= new();
         settings.DefaultIgnoreRules ??= new();
+        foreach (var set in settings.Sets)
+            (set.Members, set.Categories, set.IgnoreRules, set.NeverReport) = (set.Members ?? new(), set.Categories ?? new(), set.IgnoreRules ?? new(), set.NeverReport ?? new());
         return settings;
     }
 
