@@ -151,6 +151,19 @@ public class CollectorTests
         Assert.NotNull(outcome.Run);
     }
 
+    // Job 5: "Save collector script..." writes the embedded collector, with a byte-order mark for Windows PowerShell.
+    [Fact]
+    public void The_collector_script_is_saved_as_it_is_embedded()
+    {
+        using var scratch = new Scratch();
+        CollectorScripts.SaveCollector(scratch.PathOf("new/Collect-ServerSnapshot.ps1"));
+
+        var bytes = File.ReadAllBytes(scratch.PathOf("new/Collect-ServerSnapshot.ps1"));
+        Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3));
+        Assert.Equal(File.ReadAllText(Path.Combine(RepoRoot(), "scripts", CollectorScripts.CollectorFileName)),
+            System.Text.Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3));
+    }
+
     /// <summary>The folder holding ServerParity.sln, above the test assembly (or above this file, for a copy built elsewhere).</summary>
     private static string RepoRoot([CallerFilePath] string source = "")
     {

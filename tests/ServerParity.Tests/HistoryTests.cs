@@ -78,4 +78,29 @@ public class HistoryTests
         if (caveat.Length == 0) Assert.Equal("", delta.Caveat);
         else Assert.Contains(caveat, delta.Caveat);
     }
+
+    // Job 13: a timer pass runs the covered sets that ask for it, once their hours have gone by.
+    [Theory]
+    [InlineData(null, 4, "A,D")]
+    [InlineData(6.0, 4, "A,D")]
+    [InlineData(5.9, 4, "")]
+    [InlineData(null, 1, "A")]
+    public void Automatic_checks_are_due_for_covered_sets_after_their_hours(double? hoursAgo, int limit, string due)
+    {
+        var settings = new ServerParitySettings
+        {
+            Sets =
+            {
+                new ServerSetSettings { Name = "A", Members = { "x", "y" }, AutoCheckHours = 6 },
+                new ServerSetSettings { Name = "B", Members = { "x", "y" } },
+                new ServerSetSettings { Name = "C", Members = { "x", " " }, AutoCheckHours = 6 },
+                new ServerSetSettings { Name = "D", Members = { "x", "y" }, AutoCheckHours = 6 },
+            },
+        };
+        DateTime? last = hoursAgo is { } h ? T0.AddHours(-h) : null;
+
+        var sets = AutoCheckSchedule.DueSets(settings, _ => last, T0, limit);
+
+        Assert.Equal(due, string.Join(",", sets.Select(s => s.Name)));
+    }
 }

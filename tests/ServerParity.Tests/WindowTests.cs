@@ -104,7 +104,7 @@ public class WindowTests
             .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
 
     [Fact]
-    public void CheckNowIsRefusedWithoutALicenseAndShowsTheLicenseTab()
+    public void Check_now_is_refused_without_a_license_and_the_license_tab_is_shown()
     {
         OnUiThread(scratch =>
         {
@@ -121,7 +121,26 @@ public class WindowTests
     }
 
     [Fact]
-    public void ALicensedCheckFillsTheGridAndTheHistoryTab()
+    public void A_trial_is_refused_by_the_license_server_and_nothing_is_unlocked()
+    {
+        OnUiThread(scratch =>
+        {
+            var (form, _) = Open(scratch);
+            using (form)
+            {
+                var page = Tabs(form).TabPages[(int)MainTab.License];
+                Tabs(form).SelectedTab = page;
+                Find<TextBox>(page, t => !t.ReadOnly).Text = "admin@example.com";
+                ButtonOf(page, "Start trial").PerformClick();
+                Pump(() => ButtonOf(page, "Start trial").Enabled);
+                Assert.False(AppLicense.IsAllowedToRun);
+                Assert.Contains(All(page).OfType<Label>(), l => l.ForeColor.ToArgb() == ThemeManager.Palette.Bad.ToArgb() && l.Text.Length > 0);
+            }
+        });
+    }
+
+    [Fact]
+    public void A_licensed_check_fills_the_grid_and_the_history_tab_which_reopens_it()
     {
         OnUiThread(scratch =>
         {
@@ -142,12 +161,16 @@ public class WindowTests
                 var runs = Find<DataGridView>(form, g => g.Columns.Count > 0 && g.Columns[0].HeaderText == "Checked");
                 Assert.Equal(1, runs.Rows.Count);
                 Assert.Equal(2, runs.Rows[0].Cells[1].Value);
+
+                ButtonOf(form, "Compare this run").PerformClick();
+                Pump(() => All(form).OfType<Label>().Any(l => l.Text.StartsWith("You are looking at the check of")));
+                Assert.Equal((int)MainTab.Compare, Tabs(form).SelectedIndex);
             }
         });
     }
 
     [Fact]
-    public void ABadIgnoreRuleIsNamedAtOnceAndTheSaveIsRefused()
+    public void A_bad_ignore_rule_is_named_at_once_the_save_is_refused_and_revert_drops_it()
     {
         OnUiThread(scratch =>
         {
@@ -163,12 +186,16 @@ public class WindowTests
                 ButtonOf(form, "Save settings").PerformClick();
                 Assert.StartsWith("The settings were not saved", Status(form));
                 Assert.Empty(SettingsLoader.Load(scratch.PathOf("settings.json")).Sets[0].IgnoreRules);
+
+                ButtonOf(form, "Revert").PerformClick();
+                Assert.Equal("ServerParity", form.Text);
+                Assert.Empty(services.Draft.Settings.Sets[0].IgnoreRules);
             }
         });
     }
 
     [Fact]
-    public void AServerIsAddedRenamedAndSaved()
+    public void A_server_is_added_renamed_and_saved()
     {
         OnUiThread(scratch =>
         {
@@ -191,7 +218,7 @@ public class WindowTests
     }
 
     [Fact]
-    public void TheBannerOffersTheFeedsNewerVersionUntilItIsSkipped()
+    public void The_banner_offers_the_feeds_newer_version_until_it_is_skipped()
     {
         var version = "9.1." + Environment.TickCount % 10000;
         OnUiThread(scratch =>
@@ -222,7 +249,7 @@ public class WindowTests
     }
 
     [Fact]
-    public void ChoosingDarkOnTheAboutTabRecoloursTheWindow()
+    public void Choosing_dark_on_the_about_tab_recolours_the_window()
     {
         OnUiThread(scratch =>
         {
