@@ -157,7 +157,7 @@ internal sealed class AboutPanel : UserControl
     /// </summary>
     private static Label Value() => new() { AutoSize = true, Margin = new Padding(0, 3, 0, 3) };
 
-    private static Label Heading(string text) => new()
+    internal static Label Heading(string text) => new()
     {
         Text = text,
         AutoSize = true,

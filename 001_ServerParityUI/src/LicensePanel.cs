@@ -54,13 +54,13 @@ internal sealed class LicensePanel : UserControl
 
         // Added in reverse order: in a docked layout the control added last sits at the top.
         Controls.Add(privacy);
-        Controls.Add(Heading("Privacy"));
+        Controls.Add(AboutPanel.Heading("Privacy"));
         Controls.Add(buy);
         Controls.Add(_result);
         Controls.Add(form);
         Controls.Add(_warning);
         Controls.Add(_status);
-        Controls.Add(Heading("License"));
+        Controls.Add(AboutPanel.Heading("License"));
 
         _activate.Click += async (_, _) => await RunAsync(() => AppLicense.ActivateAsync(_key.Text.Trim(), _email.Text.Trim(), Progress));
         _trial.Click += async (_, _) => await RunAsync(() => AppLicense.StartTrialAsync(_email.Text.Trim(), Progress));
@@ -82,15 +82,6 @@ internal sealed class LicensePanel : UserControl
         control.Margin = new Padding(0, 3, 0, 3);
         form.Controls.Add(control, 1, row);
     }
-
-    private static Label Heading(string text) => new()
-    {
-        Text = text,
-        AutoSize = true,
-        Dock = DockStyle.Top,
-        Padding = new Padding(0, 10, 0, 4),
-        Font = new Font(SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont, FontStyle.Bold),
-    };
 
     /// <summary>One licence call, with the buttons off while it runs and its answer shown after.</summary>
     private async Task RunAsync(Func<Task<(bool ok, string message)>> call)
