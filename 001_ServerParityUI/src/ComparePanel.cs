@@ -211,6 +211,7 @@ sealed class ComparePanel : UserControl
         _ignoreItem.Click += (_, _) => DoIgnoreItem();
         _ignoreProp.Click += (_, _) => DoIgnoreProperty();
         _neverReport.Click += (_, _) => DoNeverReport();
+        _serverBox.SelectedIndexChanged += (_, _) => UpdateIgnoreButtons();
 
         _split.SizeChanged += (_, _) => SetSplitOnce();
         svc.SettingsEdited += RefreshSetList;

@@ -109,8 +109,6 @@ public sealed class RatchetUpdateChecker
             RatchetReminder = reminder,
         };
 
-        if (off) return Result(UpdateCheckStatus.Disabled);
-
         if (!TryParseVersion(installedVersion, out Version installed))
             return Result(UpdateCheckStatus.Failed, $"The installed version \"{installedVersion}\" is not a version number.");
 
@@ -141,7 +139,7 @@ public sealed class RatchetUpdateChecker
             return Result(UpdateCheckStatus.Current, latest: latestText, notes: notesUrl);
 
         bool skipped = app.SkippedVersions.Any(v => TryParseVersion(v, out Version s) && s.Equals(latest));
-        return Result(UpdateCheckStatus.UpdateAvailable, latest: latestText, notes: notesUrl, notice: !skipped);
+        return Result(UpdateCheckStatus.UpdateAvailable, latest: latestText, notes: notesUrl, notice: !off && !skipped);
     }
 
     public void SkipVersion(string version)

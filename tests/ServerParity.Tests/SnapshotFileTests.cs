@@ -46,6 +46,7 @@ public class SnapshotFileTests
     [InlineData("not json at all")]
     [InlineData("{\"Computer\": \"A\"}")]
     [InlineData("{\"Computer\": \"A\", \"Items\": [{\"Key\": \"Spooler\"}]}")]
+    [InlineData("{\"Computer\": \"A\", \"Items\": [{\"Category\": \"OS\", \"Key\": \"os\", \"Props\": {\"Caption\": \"x\", \"caption\": \"y\"}}]}")]
     public void A_file_that_is_not_a_snapshot_is_refused_as_invalid_data(string content)
     {
         using var scratch = new Scratch();

@@ -51,8 +51,9 @@ public class WindowTests
         if (failure is not null) throw new Exception(failure.Message, failure);
     }
 
-    /// <summary>Two snapshot servers in a set "Web": WEB02 lacks one service and has another version of one program.</summary>
-    private static (MainForm Form, AppServices Services) Open(Scratch scratch)
+    /// <summary>Two snapshot servers in a set "Web": WEB02 lacks one service and has another version of one program.
+    /// With <paramref name="third"/>, WEB03 lacks that service too.</summary>
+    private static (MainForm Form, AppServices Services) Open(Scratch scratch, bool third = false)
     {
         AppLicense.LicenseFilePathOverride = scratch.PathOf("license.json");
         var settings = new ServerParitySettings
@@ -66,6 +67,12 @@ public class WindowTests
             },
             Sets = { new ServerSetSettings { Name = "Web", Members = { "WEB01", "WEB02" } } },
         };
+        if (third)
+        {
+            settings.Servers.Add(new ServerEntry { Name = "WEB03", Kind = ServerKind.SnapshotFile, SnapshotPath = Snap.Write(scratch.PathOf("c.json"), "WEB03",
+                [Snap.Item("Software", "App", "Version=1.0")]) });
+            settings.Sets[0].Members.Add("WEB03");
+        }
         SettingsLoader.Save(settings, scratch.PathOf("settings.json"));
         var services = new AppServices(new SettingsDraft(scratch.PathOf("settings.json"), scratch.PathOf("credentials.json")),
             new HistoryStore(scratch.PathOf("history")), new SnapshotCollector(null, null, null, null));
@@ -165,6 +172,29 @@ public class WindowTests
                 ButtonOf(form, "Compare this run").PerformClick();
                 Pump(() => All(form).OfType<Label>().Any(l => l.Text.StartsWith("You are looking at the check of")));
                 Assert.Equal((int)MainTab.Compare, Tabs(form).SelectedIndex);
+            }
+        });
+    }
+
+    [Fact]
+    public void Never_report_names_the_server_chosen_in_the_box()
+    {
+        OnUiThread(scratch =>
+        {
+            var (form, services) = Open(scratch, third: true);
+            using (form)
+            {
+                services.LicensedOrSay = _ => true;
+                Tabs(form).SelectedIndex = (int)MainTab.Compare;
+                ButtonOf(form, "Check now").PerformClick();
+                Pump(() => Status(form).StartsWith("Checked Web"));
+
+                var grid = Find<DataGridView>(form, g => g.Columns.Count == 6 && g.Columns[0].HeaderText == "Category");
+                var box = Find<ComboBox>(form, b => b.Items.Contains("WEB03") || b.Items.Contains("WEB02"));
+                foreach (DataGridViewRow row in grid.Rows)
+                    if (box.Items.Count < 2) grid.CurrentCell = row.Cells[0];
+                box.SelectedIndex = 1;
+                Assert.Equal("Never report on " + box.Items[1], Find<Button>(form, b => b.Text.StartsWith("Never report on")).Text);
             }
         });
     }

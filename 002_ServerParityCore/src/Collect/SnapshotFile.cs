@@ -60,6 +60,8 @@ public static class SnapshotFile
         }
         if (snapshot is null || snapshot.Items.Any(i => i is null || string.IsNullOrWhiteSpace(i.Category) || i.Key is null))
             throw new InvalidDataException("This is not a ServerParity snapshot (an item has no category or key).");
+        if (snapshot.Items.Any(i => i.Props is not null && i.Props.Keys.Distinct(StringComparer.OrdinalIgnoreCase).Count() != i.Props.Count))
+            throw new InvalidDataException("This is not a ServerParity snapshot (an item has two properties that differ only in case).");
         snapshot.Computer ??= "";
         snapshot.Failures ??= new();
         foreach (var item in snapshot.Items)
