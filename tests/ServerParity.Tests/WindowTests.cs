@@ -251,6 +251,8 @@ public class WindowTests
     public void The_banner_offers_the_feeds_newer_version_until_it_is_skipped()
     {
         var version = "9.1." + Environment.TickCount % 10000;
+        // The update-message choice is this user's, shared with the program: a choice left off must not hide the banner.
+        UpdateNoticeModel.ForProduct("1.0.0").SetMessages(true);
         OnUiThread(scratch =>
         {
             File.WriteAllText(scratch.PathOf("feed.json"), "{\"latestVersion\":\"" + version + "\",\"releaseNotesUrl\":\"https://www.vendor.example/notes\"}");
