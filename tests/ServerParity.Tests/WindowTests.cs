@@ -151,7 +151,7 @@ public class WindowTests
     {
         OnUiThread(scratch =>
         {
-            var (form, services) = Open(scratch);
+            var (form, services) = Open(scratch, third: true);
             using (form)
             {
                 services.LicensedOrSay = _ => true;
@@ -160,9 +160,16 @@ public class WindowTests
                 Pump(() => Status(form).StartsWith("Checked Web"));
                 Assert.Equal("Checked Web: 2 differences: 1 missing, 1 different", Status(form));
 
-                var grid = Find<DataGridView>(form, g => g.Columns.Count > 0 && g.Columns[0].HeaderText == "Category" && g.Columns.Count == 5);
+                var grid = Find<DataGridView>(form, g => g.Columns.Count > 0 && g.Columns[0].HeaderText == "Category" && g.Columns.Count == 6);
                 Assert.Equal(2, grid.RowCount);
                 Assert.Equal("WEB01 (reference)", grid.Columns[2].HeaderText);
+
+                // The service missing on WEB02 and WEB03: "Never report on" follows the server chosen.
+                var box = Find<ComboBox>(form, b => b.Items.Contains("WEB02"));
+                foreach (DataGridViewRow row in grid.Rows)
+                    if (box.Items.Count < 2) grid.CurrentCell = row.Cells[0];
+                box.SelectedIndex = 1;
+                Assert.Equal("Never report on WEB03", Find<Button>(form, b => b.Text.StartsWith("Never report on")).Text);
 
                 Tabs(form).SelectedIndex = (int)MainTab.History;
                 var runs = Find<DataGridView>(form, g => g.Columns.Count > 0 && g.Columns[0].HeaderText == "Checked");
@@ -172,29 +179,6 @@ public class WindowTests
                 ButtonOf(form, "Compare this run").PerformClick();
                 Pump(() => All(form).OfType<Label>().Any(l => l.Text.StartsWith("You are looking at the check of")));
                 Assert.Equal((int)MainTab.Compare, Tabs(form).SelectedIndex);
-            }
-        });
-    }
-
-    [Fact]
-    public void Never_report_names_the_server_chosen_in_the_box()
-    {
-        OnUiThread(scratch =>
-        {
-            var (form, services) = Open(scratch, third: true);
-            using (form)
-            {
-                services.LicensedOrSay = _ => true;
-                Tabs(form).SelectedIndex = (int)MainTab.Compare;
-                ButtonOf(form, "Check now").PerformClick();
-                Pump(() => Status(form).StartsWith("Checked Web"));
-
-                var grid = Find<DataGridView>(form, g => g.Columns.Count == 6 && g.Columns[0].HeaderText == "Category");
-                var box = Find<ComboBox>(form, b => b.Items.Contains("WEB03") || b.Items.Contains("WEB02"));
-                foreach (DataGridViewRow row in grid.Rows)
-                    if (box.Items.Count < 2) grid.CurrentCell = row.Cells[0];
-                box.SelectedIndex = 1;
-                Assert.Equal("Never report on " + box.Items[1], Find<Button>(form, b => b.Text.StartsWith("Never report on")).Text);
             }
         });
     }
