@@ -1028,6 +1028,7 @@ sealed class ComparePanel : UserControl
         // in the meantime, returns at the top.
         _busy = true;
         _cts = new CancellationTokenSource();
+        _cancel.Enabled = true;
         _progress.Text = automatic ? "Automatic check..." : "Starting...";
         UpdateButtons();
         _svc.SetStatus("Checking " + set.Name + "...", StatusKind.Normal);
@@ -1084,8 +1085,11 @@ sealed class ComparePanel : UserControl
             return;
         }
 
-        // A new result replaces any older check being viewed.
-        ClearHistoric();
+        // A new result replaces an older check of the same set being viewed.
+        if (string.Equals(name, _historicSet, StringComparison.OrdinalIgnoreCase))
+        {
+            ClearHistoric();
+        }
         SetView view = new()
         {
             Result = outcome.Result,

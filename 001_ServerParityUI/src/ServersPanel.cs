@@ -597,9 +597,9 @@ internal sealed class ServersPanel : UserControl
             // Task.Run keeps any synchronous work in the test off the UI thread. The await resumes
             // on the UI thread, so the controls below can be touched directly.
             ServerReadResult result = await Task.Run(() => _svc.Collector.TestConnectionAsync(entry, credential, cts.Token));
-            // The panel may have been disposed while the test ran, or a newer test started. Either
-            // way this result is no longer wanted.
-            if (IsDisposed || cts.IsCancellationRequested)
+            // The panel may have been disposed while the test ran, a newer test started, or another
+            // server been selected. In each case this result is no longer wanted.
+            if (IsDisposed || cts.IsCancellationRequested || !ReferenceEquals(Selected, entry))
             {
                 return;
             }

@@ -120,7 +120,10 @@ internal sealed class UpdateBanner : UserControl, IThemed
         text.LinkClicked += (_, e) => Open(e.Link?.LinkData as string);
         if (n.Kind == UpdateNoticeKind.NewVersion)
         {
-            text.Font = new Font(SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont, FontStyle.Bold);
+            Font bold = new(SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont, FontStyle.Bold);
+            text.Font = bold;
+            // A control does not dispose a font it was given, so the card's label does.
+            text.Disposed += (_, _) => bold.Dispose();
         }
 
         Label result = new()

@@ -179,6 +179,22 @@ public class WindowTests
                 ButtonOf(form, "Compare this run").PerformClick();
                 Pump(() => All(form).OfType<Label>().Any(l => l.Text.StartsWith("You are looking at the check of")));
                 Assert.Equal((int)MainTab.Compare, Tabs(form).SelectedIndex);
+
+                // A check of another set finishing leaves the older check open, its rows read-only.
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                services.Draft.Settings.Sets.Add(new ServerSetSettings { Name = "Other", Members = { "WEB01", "WEB02" } });
+                var other = Find<ComparePanel>(form, _ => true).RunCheckAsync("Other", automatic: false);
+                Pump(() => other.IsCompleted);
+                Assert.Equal("Checked Other: 2 differences: 1 missing, 1 different", Status(form));
+                Assert.False(ButtonOf(form, "Ignore this item").Enabled);
+
+                // A cancelled check leaves Cancel usable for the next one.
+                ButtonOf(form, "Check now").PerformClick();
+                ButtonOf(form, "Cancel").PerformClick();
+                Pump(() => ButtonOf(form, "Check now").Enabled);
+                ButtonOf(form, "Check now").PerformClick();
+                Assert.True(ButtonOf(form, "Cancel").Enabled);
+                Pump(() => ButtonOf(form, "Check now").Enabled);
             }
         });
     }
