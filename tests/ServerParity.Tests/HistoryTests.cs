@@ -59,6 +59,10 @@ public class HistoryTests
         Assert.Equal(1, store.Prune(Set.Name, 2));
         Assert.Equal([runs[2].Stamp, runs[1].Stamp], store.List(Set.Name).Select(r => r.Stamp));
         Assert.Throws<FileNotFoundException>(() => store.LoadReads(Set.Name, runs[0].Stamp));
+
+        // Two servers whose names differ only in case each get their own snapshot back.
+        var twinRun = store.Save(Check(T0.AddDays(3), Read("A"), Read("B")).Result, [Read("A", Item("Service", "X")), Read("a", Item("Service", "Y"))]);
+        Assert.Equal(["X", "Y"], store.LoadReads(Set.Name, twinRun.Stamp).Select(r => r.Snapshot!.Items[0].Key));
     }
 
     [Theory]

@@ -65,6 +65,28 @@ public class SettingsTests
         Assert.NotNull(draft.CredentialFor(server).Problem);
     }
 
+    // Job 2: a removed server's name given to another by a rename: that server keeps its own password, or none.
+    [Theory]
+    [InlineData("w3b")]
+    [InlineData(null)]
+    public void A_removed_servers_name_taken_by_a_rename_gets_the_renamed_servers_password(string? password)
+    {
+        using var scratch = new Scratch();
+        var credentials = scratch.PathOf("credentials.json");
+        var draft = new SettingsDraft(scratch.PathOf("settings.json"), credentials);
+        var db = draft.AddServer(new ServerEntry { Name = "Db", SignIn = SignInMode.UserPassword, UserName = "u" });
+        var web = draft.AddServer(new ServerEntry { Name = "Web", SignIn = SignInMode.UserPassword, UserName = "u" });
+        draft.SetPassword("Db", "old");
+        if (password is not null) draft.SetPassword("Web", password);
+        Assert.True(draft.Save().Ok);
+
+        draft.RemoveServer(db);
+        Assert.True(draft.RenameServer(web, "Db", out _));
+        Assert.Equal(password is not null, draft.HasPassword("Db"));
+        Assert.True(draft.Save().Ok);
+        Assert.Equal(password, CredentialStore.TryGet("Db", out _, credentials));
+    }
+
     [Theory]
     [InlineData("{\"Db\": \"not base64!\"}")]
     [InlineData("{\"Db\": \"AAAA\"}")]

@@ -237,9 +237,10 @@ public sealed class HistoryStore
     // file is not there.
     public ServerSnapshot? LoadSnapshot(string setName, string stamp, string server)
     {
-        // The server is matched case-insensitively, and the first match wins.
-        var fileName = Get(setName, stamp)?.Servers
-            .FirstOrDefault(s => string.Equals(s.Server, server, StringComparison.OrdinalIgnoreCase))?.File;
+        // The exact name wins; else the server is matched case-insensitively, and the first match wins.
+        var servers = Get(setName, stamp)?.Servers;
+        var fileName = (servers?.FirstOrDefault(s => s.Server == server)
+            ?? servers?.FirstOrDefault(s => string.Equals(s.Server, server, StringComparison.OrdinalIgnoreCase)))?.File;
 
         // The name came off disk: only a bare file name is accepted.
         if (fileName is null || fileName != Path.GetFileName(fileName))

@@ -177,7 +177,9 @@ public sealed class SettingsDraft
 		// A password entered but not yet saved follows the new name; only the one the file holds is
 		// moved on Save, and Revert puts it back.
 		if (_newPasswords.Remove(from, out string? queued)) _newPasswords[to] = queued;
+		// The new name takes the old name's pending forget, and drops one left by a removed server.
 		if (_forgetPasswords.Remove(from)) _forgetPasswords.Add(to);
+		else _forgetPasswords.Remove(to);
 		// True for a change of letter case alone as well. Save skips such an entry when re-keying,
 		// because the password keys ignore case.
 		if (!Same(from, to) || from != to)
@@ -343,6 +345,7 @@ public sealed class SettingsDraft
 			// A change of letter case alone needs no move, because the keys ignore case.
 			if (Same(from, to)) continue;
 			if (stored.Remove(from, out string? kept)) { stored[to] = kept; changed = true; }
+			else changed |= stored.Remove(to);   // a removed server's password under the new name
 		}
 		foreach (string name in _forgetPasswords) changed |= stored.Remove(name);
 		foreach (var (name, password) in _newPasswords) { stored[name] = password; changed = true; }
