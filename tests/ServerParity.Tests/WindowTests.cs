@@ -250,7 +250,8 @@ public class WindowTests
     [Fact]
     public void The_banner_offers_the_feeds_newer_version_until_it_is_skipped()
     {
-        var version = "9.1." + Environment.TickCount % 10000;
+        // A version no earlier run skipped: the skipped versions stay in the user's Ratchet state.
+        var version = "9.1." + (int)(DateTime.UtcNow - new DateTime(2026, 1, 1)).TotalSeconds;
         // The update-message choice is this user's, shared with the program: a choice left off must not hide the banner.
         UpdateNoticeModel.ForProduct("1.0.0").SetMessages(true);
         OnUiThread(scratch =>
