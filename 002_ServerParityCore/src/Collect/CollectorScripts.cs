@@ -78,8 +78,7 @@ public static class FailureClassifier
         // Unresolvable name: nothing in the network answers for it.
         if (ContainsAny(lower, "cannot find the computer", "no such host is known",
             "could not be resolved", "name resolution", "network path was not found",
-            "name or service not known", "the server name cannot be resolved", "dns name does not exist")
-            && !lower.Contains("kerberos authentication: cannot find the computer"))
+            "name or service not known", "the server name cannot be resolved", "dns name does not exist"))
         {
             return (Models.ReadFailure.Unreachable,
                 $"{who} cannot be found on the network (its name does not resolve, or the computer is off).",
