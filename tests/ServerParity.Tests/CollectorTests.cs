@@ -99,7 +99,7 @@ public class CollectorTests
     }
 
     [Theory]
-    [InlineData("The WinRM client cannot process the request. Cannot find the computer srv9.", ReadFailure.Unreachable)]
+    [InlineData("WinRM cannot process the request. The following error occurred while using Kerberos authentication: Cannot find the computer srv9. Verify that the computer exists on the network and that the name provided is spelled correctly.", ReadFailure.Unreachable)]
     [InlineData("Default authentication may be used with an IP address if ... the TrustedHosts list", ReadFailure.WinRmClosed)]
     [InlineData("Connecting to remote server srv9 failed: Access is denied.", ReadFailure.AccessDenied)]
     [InlineData("WinRM cannot complete the operation. Verify that the specified computer name is valid", ReadFailure.WinRmClosed)]
