@@ -541,7 +541,7 @@ internal sealed class ServersPanel : UserControl
         using var dialog = new SaveFileDialog
         {
             Title = "Save the collector script",
-            FileName = "Collect-ServerSnapshot.ps1",
+            FileName = CollectorScripts.CollectorFileName,
             Filter = "PowerShell script (*.ps1)|*.ps1",
             DefaultExt = "ps1",
             AddExtension = true,

@@ -254,7 +254,7 @@ internal sealed class SetsPanel : UserControl
 		// If the license lookup throws, the limit is unlimited and no set is marked as not
 		// covered.
 		try { return ServerParityLicense.CurrentSetLimit(); }
-		catch (Exception) { return int.MaxValue; }
+		catch (Exception) { return ServerParityLicense.Unlimited; }
 	}
 
 	private void RebuildList(ServerSetSettings? select)

@@ -152,8 +152,8 @@ public static class SetCoverage
     /// Empty when there is no limit.</summary>
     public static string Describe(ServerParitySettings settings, int limit)
     {
-        // int.MaxValue stands for no limit, so no line is shown.
-        if (limit >= int.MaxValue) return "";
+        // Unlimited stands for no limit, so no line is shown.
+        if (limit >= ServerParityLicense.Unlimited) return "";
         var covers = "This license covers " + ServerParityLicense.LimitText(limit);
         // With 5 cards and limit 3, extra is 2 and the text ends "The last 2 are listed but not
         // checked."
