@@ -29,12 +29,12 @@ sealed class ComparePanel : UserControl
     readonly Button _exportHtml = new() { Text = "Export HTML...", AutoSize = true };
     readonly Button _exportCsv = new() { Text = "Export CSV...", AutoSize = true };
 
-    readonly Label _headline = new() { Dock = DockStyle.Top, AutoSize = false, Height = 26, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Padding = new Padding(2, 0, 0, 0) };
-    readonly LinkLabel _hint = new() { Dock = DockStyle.Top, AutoSize = false, Height = 24, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Visible = false, Padding = new Padding(2, 0, 0, 0) };
+    readonly Label _headline = new() { Dock = DockStyle.Top, AutoSize = false, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(2, 0, 0, 0) };
+    readonly LinkLabel _hint = new() { Dock = DockStyle.Top, AutoSize = false, Height = 24, TextAlign = ContentAlignment.MiddleLeft, Visible = false, Padding = new Padding(2, 0, 0, 0) };
 
     readonly WarnStrip _notice = new() { Dock = DockStyle.Top, Height = 30, Visible = false };
-    readonly Label _noticeText = new() { Dock = DockStyle.Fill, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Padding = new Padding(10, 0, 0, 0) };
-    readonly LinkLabel _noticeLink = new() { Dock = DockStyle.Right, AutoSize = true, TextAlign = System.Drawing.ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 10, 0), Visible = false };
+    readonly Label _noticeText = new() { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(10, 0, 0, 0) };
+    readonly LinkLabel _noticeLink = new() { Dock = DockStyle.Right, AutoSize = true, TextAlign = ContentAlignment.MiddleRight, Padding = new Padding(0, 0, 10, 0), Visible = false };
 
     readonly ComboBox _show = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 230 };
     readonly MultiSelectBox _cats = new() { Width = 170, Height = 25 };
@@ -119,8 +119,8 @@ sealed class ComparePanel : UserControl
         _show.SelectedIndex = 0;
 
         // ---- headline + hint ----
-        _headline.Font = new Font(SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont, System.Drawing.FontStyle.Bold);
-        _noticeText.Font = new Font(SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont, System.Drawing.FontStyle.Bold);
+        _headline.Font = new Font(SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont, FontStyle.Bold);
+        _noticeText.Font = new Font(SystemFonts.MessageBoxFont ?? SystemFonts.DefaultFont, FontStyle.Bold);
         _notice.Controls.Add(_noticeText);
         _notice.Controls.Add(_noticeLink);
         ThemeApplier.SetRole(_noticeText, TextRole.Warn);
@@ -274,7 +274,7 @@ sealed class ComparePanel : UserControl
 
         page.AutoScroll = true;
         // The page scrolls instead of clipping once it is shorter than 190 pixels.
-        page.AutoScrollMinSize = new System.Drawing.Size(0, 190);
+        page.AutoScrollMinSize = new Size(0, 190);
         // This uses the same reverse docking: the help text ends up on top, the buttons under it,
         // and the result line last.
         page.Controls.Add(_ignoreResult);
@@ -726,7 +726,7 @@ sealed class ComparePanel : UserControl
         e.CellStyle.SelectionForeColor = DriftColors.SelectedText(back);
         // The bold font is made once, from the grid font, the first time it is needed. It is
         // disposed with the panel.
-        e.CellStyle.Font = visual is CellVisual.Missing or CellVisual.Different ? _boldFont ??= new Font(_grid.Font, System.Drawing.FontStyle.Bold) : _grid.Font;
+        e.CellStyle.Font = visual is CellVisual.Missing or CellVisual.Different ? _boldFont ??= new Font(_grid.Font, FontStyle.Bold) : _grid.Font;
     }
 
     void ShowSelectedRow()
@@ -760,7 +760,7 @@ sealed class ComparePanel : UserControl
         foreach (DetailLine line in detail.Lines)
         {
             List<object?> cells = [line.Property];
-            cells.AddRange(line.Values.Cast<object?>());
+            cells.AddRange(line.Values);
             int index = _details.Rows.Add([.. cells]);
             if (line.Differs)
             {
@@ -778,7 +778,7 @@ sealed class ComparePanel : UserControl
         // The differing properties are offered when there are any; otherwise every property of the
         // row is offered, in name order.
         foreach (string property in row.DifferingProps.Count > 0
-            ? (IList<string>)row.DifferingProps
+            ? row.DifferingProps
             : row.Values.Keys.OrderBy(k => k, StringComparer.OrdinalIgnoreCase).ToList())
         {
             _propBox.Items.Add(property);

@@ -246,7 +246,7 @@ namespace ServerParity.UI
         {
             // Only a check of the set on screen reloads the list. Names match ignoring case, as in
             // RefreshSets.
-            if (string.Equals(setName, SelectedSetName, System.StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(setName, SelectedSetName, StringComparison.OrdinalIgnoreCase))
             {
                 LoadRuns();
             }
@@ -337,7 +337,7 @@ namespace ServerParity.UI
             }
         }
 
-        private async System.Threading.Tasks.Task CompareThisRunAsync()
+        private async Task CompareThisRunAsync()
         {
             RunListItem? run = SelectedRun;
             if (run == null)
