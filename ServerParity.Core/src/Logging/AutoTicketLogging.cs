@@ -25,7 +25,7 @@ public static class AutoTicketLogging
     internal const string KeyPrefix = "at_";
 
     // One call at startup, chained onto the Serilog configuration:
-    //     new LoggerConfiguration().WriteTo.Misc(...)
+    //     new LoggerConfiguration().WriteTo.File(...)
     //         .AddAutoTicket(appName, AutoTicketLogging.CurrentVersion())
     //         .CreateLogger();
     //
