@@ -82,7 +82,7 @@ internal sealed class AboutPanel : UserControl
         };
         themeFlow.Controls.AddRange(new Control[] { _light, _dark, _system });
 
-        var themeNote = new WrapLabel
+        var privacyNote = new WrapLabel
         {
             Dock = DockStyle.Top,
             Margin = new Padding(0, 4, 0, 4),
@@ -93,7 +93,7 @@ internal sealed class AboutPanel : UserControl
                  + "fails, the error report (to SOLMEVIO's AutoTicket service; always on, with "
                  + "passwords and e-mail addresses masked). Details are on the License tab.",
         };
-        ThemeApplier.SetRole(themeNote, TextRole.Secondary);
+        ThemeApplier.SetRole(privacyNote, TextRole.Secondary);
 
         var beta = new WrapLabel
         {
@@ -107,7 +107,7 @@ internal sealed class AboutPanel : UserControl
         ThemeApplier.SetRole(beta, TextRole.Secondary);
 
         // Added in reverse order: in a docked layout the control added last sits at the top.
-        Controls.Add(themeNote);
+        Controls.Add(privacyNote);
         Controls.Add(Heading("Privacy"));
         Controls.Add(themeFlow);
         Controls.Add(Heading("Appearance"));
@@ -137,18 +137,17 @@ internal sealed class AboutPanel : UserControl
         // Each call appends one caption/value row to facts. Calls are placed in display order.
         void Fact(string caption, Label value)
         {
-            var row = facts;
-            // The post-increment gives the new row's index: the first call gets r = 0 and leaves
+            // The post-increment gives the new row's index: the first call gets row = 0 and leaves
             // RowCount at 1.
-            var r = row.RowCount++;
-            row.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            row.Controls.Add(new Label
+            var row = facts.RowCount++;
+            facts.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            facts.Controls.Add(new Label
             {
                 Text = caption,
                 AutoSize = true,
                 Margin = new Padding(0, 3, 16, 3),
-            }, 0, r);
-            row.Controls.Add(value, 1, r);
+            }, 0, row);
+            facts.Controls.Add(value, 1, row);
         }
     }
 

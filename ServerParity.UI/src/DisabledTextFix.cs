@@ -73,7 +73,7 @@ namespace ServerParity.UI
                 return;
             }
             // Check box text is drawn one pixel higher than radio button text.
-            int roomForSideBox = sender is CheckBox ? -1 : 0;
+            int textTop = sender is CheckBox ? -1 : 0;
             // Cover the text already drawn past the box, then draw it again.
             using (var back = new SolidBrush(button.BackColor))
             {
@@ -90,7 +90,7 @@ namespace ServerParity.UI
             // Text starts at x = 19, four pixels into the covered area, and is clipped to the
             // remaining width.
             TextRenderer.DrawText(e.Graphics, button.Text, button.Font,
-                new Rectangle(19, roomForSideBox, Math.Max(0, button.Width - 19), button.Height),
+                new Rectangle(19, textTop, Math.Max(0, button.Width - 19), button.Height),
                 ThemeManager.Palette.Muted, flags);
         }
     }

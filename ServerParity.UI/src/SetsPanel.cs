@@ -120,8 +120,7 @@ internal sealed class SetsPanel : UserControl
 		_neverCategory.SelectedIndex = 0;
 		_neverKey.Text = "*";
 
-		FlowLayoutPanel nameStack = Stack(_name, Note("A set's history is kept under its name: renaming a set starts a new history."));
-		Row("Name", nameStack);
+		Row("Name", Stack(_name, Note("A set's history is kept under its name: renaming a set starts a new history.")));
 		Row("Servers in the set", Stack(_members, Note("Tick two or more servers that should be identical. Add servers on the Servers tab.")));
 		Row("Reference server", Stack(_reference, Note("Differences are described from this server's point of view. The grid always shows every server.")));
 		Row("What to compare", Stack(_categories, _roots));
@@ -274,8 +273,8 @@ internal sealed class SetsPanel : UserControl
 			}
 			// A set that is no longer in the list, or null, falls back to the first entry. An
 			// empty list leaves nothing selected.
-			int select2 = select == null ? -1 : sets.IndexOf(select);
-			if (select2 >= 0) _list.SelectedIndex = select2;
+			int index = select == null ? -1 : sets.IndexOf(select);
+			if (index >= 0) _list.SelectedIndex = index;
 			else if (_list.Items.Count > 0) _list.SelectedIndex = 0;
 		}
 		finally { _loading = false; }
@@ -529,12 +528,12 @@ internal sealed class SetsPanel : UserControl
 		// e.NewValue. Forcing the value back to Checked keeps at least one category ticked.
 		int checkedAfter = Enumerable.Range(0, _categories.Items.Count).Count(i => i == e.Index ? e.NewValue == CheckState.Checked : _categories.GetItemChecked(i));
 		if (checkedAfter == 0) { e.NewValue = CheckState.Checked; return; }
-		List<string> all = Enumerable.Range(0, _categories.Items.Count)
+		List<string> ticked = Enumerable.Range(0, _categories.Items.Count)
 			.Where(i => i == e.Index ? e.NewValue == CheckState.Checked : _categories.GetItemChecked(i))
 			.Select(i => Categories.All[i].Name).ToList();
 		// When every category is ticked, the set stores an empty list. LoadEditor reads an empty
 		// list as every category.
-		set.Categories = all.Count == Categories.All.Count ? new List<string>() : all;
+		set.Categories = ticked.Count == Categories.All.Count ? new List<string>() : ticked;
 		Raise();
 	}
 

@@ -45,13 +45,13 @@ internal sealed class ThemedTabControl : TabControl, IThemed
         // With no tabs there is no tab row to measure, so only the background is painted.
         if (TabCount == 0) { return; }
 
-        using Pen layout = new(_p.Line);
+        using Pen line = new(_p.Line);
 
-        Rectangle content = GetTabRect(0);                      // content box top sits just under the tab row
+        Rectangle firstTab = GetTabRect(0);                     // content box top sits just under the tab row
         // The content box starts at the bottom of the first tab. Width and height are one less
         // because DrawRectangle covers one extra pixel on the right and bottom.
-        Rectangle box = new(0, content.Bottom, Width - 1, Height - content.Bottom - 1);
-        g.DrawRectangle(layout, box);
+        Rectangle box = new(0, firstTab.Bottom, Width - 1, Height - firstTab.Bottom - 1);
+        g.DrawRectangle(line, box);
 
         // Flat tabs on the window background: the active tab keeps the full window colour,
         // inactive ones the panel tint, and only the selected tab carries an accent rule along
@@ -76,9 +76,9 @@ internal sealed class ThemedTabControl : TabControl, IThemed
 
             // Pen-drawn left/right/top edges only; the bottom is left open so the tab blends
             // into the content box below.
-            g.DrawLine(layout, pill.Left, pill.Top, pill.Left, pill.Bottom - 1);                // left edge
-            g.DrawLine(layout, pill.Right - 1, pill.Top, pill.Right - 1, pill.Bottom - 1);      // right edge
-            g.DrawLine(layout, pill.Left, pill.Top, pill.Right - 1, pill.Top);                  // top edge
+            g.DrawLine(line, pill.Left, pill.Top, pill.Left, pill.Bottom - 1);                  // left edge
+            g.DrawLine(line, pill.Right - 1, pill.Top, pill.Right - 1, pill.Bottom - 1);        // right edge
+            g.DrawLine(line, pill.Left, pill.Top, pill.Right - 1, pill.Top);                    // top edge
 
             if (selected)
             {

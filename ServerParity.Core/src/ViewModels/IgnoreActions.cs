@@ -11,20 +11,20 @@ public static class IgnoreActions
     /// always reads back as the value the engine saw there.</summary>
     public static string EscapeGlob(string text)
     {
-        var e = new System.Text.StringBuilder(text.Length + 8);
+        var escaped = new System.Text.StringBuilder(text.Length + 8);
         foreach (var ch in text)
         {
             switch (ch)
             {
                 // Each glob character goes inside brackets so it matches only itself. For example
                 // "a*b[1]" becomes "a[*]b[[]1]".
-                case '*': e.Append("[*]"); break;
-                case '?': e.Append("[?]"); break;
-                case '[': e.Append("[[]"); break;
-                default: e.Append(ch); break;
+                case '*': escaped.Append("[*]"); break;
+                case '?': escaped.Append("[?]"); break;
+                case '[': escaped.Append("[[]"); break;
+                default: escaped.Append(ch); break;
             }
         }
-        return e.ToString();
+        return escaped.ToString();
     }
 
     /// <summary>The rule ignoring one item. A ':' in the key can be read as a separator, so when the plain

@@ -26,7 +26,7 @@ public sealed class SettingsDraft
 
 	// Server renames made since the last save, oldest first, from the name the stored
 	// password holds it under (so it is re-keyed only on Save and by Revert removed again).
-	private readonly List<(string Old, string Name)> _renames = new();
+	private readonly List<(string Old, string New)> _renames = new();
 	/// <summary>
 	/// The settings as last loaded or saved, in serialized form. IsDirty compares against it, and
 	/// SavedCopy deserializes it, so each call returns a fresh copy that the draft's edits cannot
@@ -241,7 +241,7 @@ public sealed class SettingsDraft
 		// Walks newest first, so chains unwind. With renames A→B then B→C, "C" becomes "B" and
 		// then "A".
 		for (int i = _renames.Count - 1; i >= 0; i--)
-			if (Same(_renames[i].Name, name)) name = _renames[i].Old;
+			if (Same(_renames[i].New, name)) name = _renames[i].Old;
 		return name;
 	}
 
